@@ -41,9 +41,10 @@ public class BagSizeTests
         using var module = ModuleDefinition.ReadModule(path);
         var init = Constants(module, "Init");
         Assert.Equal(OpCodes.Newobj, Assert.Single(init).Next.OpCode);
-        Assert.All(init.Concat(Constants(module, "PrepareForGame")), i =>
+        var floor = Constants(module, "PrepareForGame");
+        Assert.Equal(2, floor.Count);
+        Assert.All(init.Concat(floor), i =>
             Assert.Equal((opcode, slots), (i.OpCode.Name, Convert.ToInt32(i.Operand))));
-        Assert.Equal(2, Constants(module, "PrepareForGame").Count);
     }
 
     [Fact]

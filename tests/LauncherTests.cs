@@ -4,6 +4,7 @@ using static BagSizeTests;
 
 public class LauncherTests
 {
+    const string Bat = "#!/bin/sh\ntouch bat.txt\n";
     readonly string dir = Path.Combine(Directory.CreateTempSubdirectory().FullName, "dian ling");
 
     Process Start(string script, string bat, bool stubs = true)
@@ -40,7 +41,7 @@ public class LauncherTests
     [Fact]
     public void ScriptRunsInItsFolderBeforeBatchFile()
     {
-        Start("Set-Content ps1.txt done", "#!/bin/sh\ntouch bat.txt\n");
+        Start("Set-Content ps1.txt done", Bat);
         WaitFor("ps1.txt");
         Assert.False(File.Exists(Path.Combine(dir, "bat.txt")));
     }
@@ -48,7 +49,7 @@ public class LauncherTests
     [Fact]
     public void BatchFileRunsInItsFolder()
     {
-        Start(null, "#!/bin/sh\ntouch bat.txt\n");
+        Start(null, Bat);
         WaitFor("bat.txt");
     }
 
