@@ -36,7 +36,14 @@ public class BagSizeTests
     public void PatchSetsEverySlotConstant(int slots, string opcode)
     {
         string path = Copy();
-        Assert.Equal((0, "ok\n"), BagSize(path, slots.ToString()));
+        byte[] before = File.ReadAllBytes(path);
+        using (var loaded = File.OpenRead(path))
+        {
+            Assert.Equal((0, "ok\n"), BagSize(path, slots.ToString()));
+            var held = new MemoryStream();
+            loaded.CopyTo(held);
+            Assert.Equal(before, held.ToArray());
+        }
         Assert.False(File.Exists(path + ".writing"));
         using var module = ModuleDefinition.ReadModule(path);
         var init = Constants(module, "Init");
@@ -58,17 +65,22 @@ public class BagSizeTests
     }
 
     [Fact]
-    public void DifferingFloorConstantsAreNotPatched()
+    public void MissingPatternIsNotPatched()
     {
-        string path = Copy();
-        using (var module = ModuleDefinition.ReadModule(Bin("Assembly-CSharp.dll")))
+        foreach (var change in new Action<ModuleDefinition>[] {
+            m => Constants(m, "PrepareForGame")[1].Operand = (sbyte)25,
+            m => Constants(m, "Init")[0].Previous.Operand = "bag" })
         {
-            Constants(module, "PrepareForGame")[1].Operand = (sbyte)25;
-            module.Write(path);
+            string path = Copy();
+            using (var module = ModuleDefinition.ReadModule(Bin("Assembly-CSharp.dll")))
+            {
+                change(module);
+                module.Write(path);
+            }
+            byte[] before = File.ReadAllBytes(path);
+            Assert.Equal(3, BagSize(path, "100").Code);
+            Assert.Equal(before, File.ReadAllBytes(path));
         }
-        byte[] before = File.ReadAllBytes(path);
-        Assert.Equal(3, BagSize(path, "100").Code);
-        Assert.Equal(before, File.ReadAllBytes(path));
     }
 
     [Fact]

@@ -28,25 +28,24 @@ internal class Program
         string temp = path + ".writing";
         string source = path;
         // InMemory loads the whole assembly into memory, so the source file is not held open while
-        // the temp copy is written and then copied over it.
+        // the temp copy is written and then moved over it.
         var reader = new ReaderParameters { AssemblyResolver = resolver, InMemory = true };
         using (var module = AssemblyDefinition.ReadAssembly(source, reader))
         {
             var player = module.MainModule.Types.First(t => t.Name == "PlayerData");
-            int count = 0;
-            count += PatchStart(player, size);
-            count += PatchFloor(player, size);
+            int start = PatchStart(player, size);
+            int floor = PatchFloor(player, size);
 
             // Returns before anything is written, so the file on disk is untouched on exit 3.
-            if (count < 2) return 3;
+            if (start == 0 || floor == 0) return 3;
 
             try { module.Write(temp); }
             catch (IOException) { return 4; }
         }
 
-        // The temp file is removed on success and on failure. A failed cleanup is ignored so the
-        // exit code stays 4.
-        try { File.Copy(temp, path, overwrite: true); File.Delete(temp); }
+        // The temp file replaces the target on success and is removed on failure. A failed
+        // cleanup is ignored so the exit code stays 4.
+        try { File.Move(temp, path, overwrite: true); }
         catch (IOException) { try { File.Delete(temp); } catch (IOException) { } return 4; }
         Console.WriteLine("ok");
         return 0;
