@@ -26,11 +26,10 @@ internal class Program
         resolver.AddSearchDirectory(Path.GetDirectoryName(path)!);
 
         string temp = path + ".writing";
-        string source = path;
         // InMemory loads the whole assembly into memory, so the source file is not held open while
         // the temp copy is written and then moved over it.
         var reader = new ReaderParameters { AssemblyResolver = resolver, InMemory = true };
-        using (var module = AssemblyDefinition.ReadAssembly(source, reader))
+        using (var module = AssemblyDefinition.ReadAssembly(path, reader))
         {
             var player = module.MainModule.Types.First(t => t.Name == "PlayerData");
             int start = PatchStart(player, size);
