@@ -29,16 +29,16 @@ internal class Program
         // InMemory loads the whole assembly into memory, so the source file is not held open while
         // the temp copy is written and then moved over it.
         var reader = new ReaderParameters { AssemblyResolver = resolver, InMemory = true };
-        using (var module = AssemblyDefinition.ReadAssembly(path, reader))
+        using (var assembly = AssemblyDefinition.ReadAssembly(path, reader))
         {
-            var player = module.MainModule.Types.First(t => t.Name == "PlayerData");
+            var player = assembly.MainModule.Types.First(t => t.Name == "PlayerData");
             int start = PatchStart(player, size);
             int floor = PatchFloor(player, size);
 
             // Returns before anything is written, so the file on disk is untouched on exit 3.
             if (start == 0 || floor == 0) return 3;
 
-            try { module.Write(temp); }
+            try { assembly.Write(temp); }
             catch (IOException) { return 4; }
         }
 
